@@ -26,7 +26,11 @@ public interface INoncedResponse
 /// </summary>
 public abstract class ApiClientBase : IDisposable
 {
-    protected const string BaseUrl = "https://app-vendor.example/manager/api";
+    /// <summary>
+    /// The vendor API base; the CYVANOR_API_URL environment variable replaces it when set.
+    /// </summary>
+    protected static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("CYVANOR_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://app-vendor.example/manager/api";
     /// <summary>
     /// One client for all instances, so Dispose never disposes it. Its 30-second timeout applies to
     /// every request and surfaces as TaskCanceledException.

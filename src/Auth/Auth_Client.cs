@@ -28,6 +28,11 @@ public class AuthApiClient : ApiClientBase
 
     protected override string ClientName => "AuthApiClient";
 
+    /// <summary>
+    /// The raw body of the last answer, such as a login refused for the device limit.
+    /// </summary>
+    public string? LastResponseBody => _lastResponseBody;
+
     public void SetAccessToken(string? token)
     {
         _accessToken = token;
@@ -534,7 +539,7 @@ public class AuthManager
 
                 // Parse active devices from raw JSON
                 var errorResponse = JsonSerializer.Deserialize<MaxDevicesResponse>(
-                    _apiClient.ToString() ?? "{}");
+                    _apiClient.LastResponseBody ?? "{}");
 
                 return new LoginResult
                 {

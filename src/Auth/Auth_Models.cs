@@ -2,6 +2,7 @@
 
 using System;
 using System.Text.Json.Serialization;
+using CyvaNor.Api;
 
 namespace CyvaNor.Auth;
 
@@ -84,4 +85,164 @@ public class AuthState
     /// </summary>
     [JsonPropertyName("lastLogin")]
     public DateTime? LastLogin { get; set; }
+}
+
+/// <summary>
+/// Generic reply of the auth and device endpoints (verify, reset, resend, logout)
+/// </summary>
+public class AuthResponse : INoncedResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonPropertyName("nonce")]
+    public string? Nonce { get; set; }
+}
+
+/// <summary>
+/// Reply of register.php: tokens, user and subscription
+/// </summary>
+public class RegisterResponse : AuthResponse
+{
+    [JsonPropertyName("access_token")]
+    public string? AccessToken { get; set; }
+
+    [JsonPropertyName("refresh_token")]
+    public string? RefreshToken { get; set; }
+
+    /// <summary>
+    /// Lifetime of the access token in seconds.
+    /// </summary>
+    [JsonPropertyName("expires_in")]
+    public int ExpiresIn { get; set; }
+
+    [JsonPropertyName("user")]
+    public UserInfo? User { get; set; }
+
+    [JsonPropertyName("subscription")]
+    public SubscriptionInfo? Subscription { get; set; }
+}
+
+/// <summary>
+/// Reply of login.php; Error "max_devices" means the device limit was reached
+/// </summary>
+public class LoginResponse : RegisterResponse
+{
+}
+
+/// <summary>
+/// Reply of refresh.php; the refresh token is rotated on every call
+/// </summary>
+public class RefreshResponse : RegisterResponse
+{
+}
+
+/// <summary>
+/// Reply of me.php: current user and subscription
+/// </summary>
+public class MeResponse : AuthResponse
+{
+    [JsonPropertyName("user")]
+    public UserInfo? User { get; set; }
+
+    [JsonPropertyName("subscription")]
+    public SubscriptionInfo? Subscription { get; set; }
+}
+
+/// <summary>
+/// A device signed in to the account
+/// </summary>
+public class DeviceInfo
+{
+    [JsonPropertyName("device_id")]
+    public string DeviceId { get; set; } = "";
+
+    [JsonPropertyName("device_name")]
+    public string? DeviceName { get; set; }
+
+    [JsonPropertyName("last_seen")]
+    public string? LastSeen { get; set; }
+}
+
+/// <summary>
+/// Reply of devices/list.php
+/// </summary>
+public class DeviceListResponse : AuthResponse
+{
+    [JsonPropertyName("device_count")]
+    public int DeviceCount { get; set; }
+
+    [JsonPropertyName("max_devices")]
+    public int MaxDevices { get; set; }
+
+    [JsonPropertyName("devices")]
+    public List<DeviceInfo> Devices { get; set; } = new();
+}
+
+/// <summary>
+/// The device list carried by a login refused for the device limit
+/// </summary>
+public class MaxDevicesResponse
+{
+    [JsonPropertyName("active_devices")]
+    public List<DeviceInfo>? ActiveDevices { get; set; }
+}
+
+/// <summary>
+/// Reply of payment/create-subscription.php (plain, unsigned)
+/// </summary>
+public class SubscriptionCheckoutResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+
+    [JsonPropertyName("checkout_url")]
+    public string? CheckoutUrl { get; set; }
+}
+
+/// <summary>
+/// Reply of payment/create-portal.php (plain, unsigned)
+/// </summary>
+public class CustomerPortalResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+
+    [JsonPropertyName("portal_url")]
+    public string? PortalUrl { get; set; }
+}
+
+/// <summary>
+/// Outcome of AuthManager.LoginAsync
+/// </summary>
+public class LoginResult
+{
+    public bool Success { get; set; }
+    public string? Error { get; set; }
+    public string? Message { get; set; }
+    public bool MaxDevicesReached { get; set; }
+    public List<DeviceInfo>? ActiveDevices { get; set; }
+}
+
+/// <summary>
+/// Outcome of AuthManager.RegisterAsync
+/// </summary>
+public class RegisterResult
+{
+    public bool Success { get; set; }
+    public string? Error { get; set; }
+    public string? Message { get; set; }
+    public bool EmailSent { get; set; }
 }
