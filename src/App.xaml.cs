@@ -1,5 +1,8 @@
 using System.IO;
 using System.Windows;
+using CyvaNor.Api;
+using CyvaNor.Auth;
+using CyvaNor.Licensing;
 using CyvaNor.Models;
 using CyvaNor.Settings;
 using CyvaNor.Utilities;
@@ -17,7 +20,20 @@ public partial class App : Application
     /// <summary>The one settings instance, shared with every window and tab.</summary>
     public static AppSettings Settings { get; private set; } = new();
 
-    protected override void OnStartup(StartupEventArgs e)
+    /// <summary>The licence manager of this run, created by the licence gate at start.</summary>
+    public static LicenseManager? LicenseManager { get; private set; }
+
+    /// <summary>The current licence status; set at start and on every change.</summary>
+    public static LicenseStatus? LicenseStatus { get; private set; }
+
+    /// <summary>Stores a new licence status, at once, for every reader of LicenseStatus.</summary>
+    public static void UpdateLicenseStatus(LicenseStatus status)
+    {
+        DebugLog.LogState("App", $"License status: {status.Type}");
+        LicenseStatus = status;
+    }
+
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         DebugLog.LogMethodEntry("App", "OnStartup", string.Join(" ", e.Args));
@@ -38,8 +54,17 @@ public partial class App : Application
         _singleInstance.CommandReceived += (_, received) =>
             Dispatcher.BeginInvoke(() => (MainWindow as MainWindow)?.ExecuteInstanceCommand(received));
         _singleInstance.StartPipeServer();
+        ApiClientBase.WarmUp();
 
         Settings = LoadSettings();
+
+        // ShutdownMode stays OnExplicitShutdown until the main window shows, so closing the
+        // activation dialog does not end the app by itself.
+        if (!await RunLicenseGateAsync())
+        {
+            Shutdown();
+            return;
+        }
 
         var window = new MainWindow(command);
         MainWindow = window;
@@ -50,8 +75,45 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         SaveSettings();
+        LicenseManager?.Dispose();
         _singleInstance?.Dispose();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// The licence gate: a signed local licence, else a restored session with an active
+    /// subscription, else the server's licence or trial check. Any status that does not allow use
+    /// shows the activation dialog; false when it was closed without activating.
+    /// </summary>
+    private static async Task<bool> RunLicenseGateAsync()
+    {
+        LicenseManager = new LicenseManager();
+        var status = LicenseManager.CheckLocalLicenseOnly();
+        if (status != null)
+        {
+            // Licensed on this machine: the session is restored without holding up the start.
+            _ = AuthManager.Instance.InitializeAsync();
+        }
+        else
+        {
+            await AuthManager.Instance.InitializeAsync();
+            status = AuthManager.Instance.IsLoggedIn && AuthManager.Instance.HasActiveSubscription
+                ? LicenseStatus.SubscriptionActive(AuthManager.Instance.Subscription)
+                : await LicenseManager.CheckLicenseAsync(fastStartup: true);
+        }
+        UpdateLicenseStatus(status);
+        if (status.AllowsUse) return true;
+
+        var dialog = new ActivationDialog(LicenseManager, status);
+        if (dialog.ShowDialog() != true)
+        {
+            DebugLog.LogEvent("App", "ActivationCancelled");
+            return false;
+        }
+        UpdateLicenseStatus(dialog.ActivatedViaSubscription
+            ? LicenseStatus.SubscriptionActive(AuthManager.Instance.Subscription)
+            : LicenseStatus.Licensed(LicenseManager.GetLocalLicenseKey() ?? ""));
+        return true;
     }
 
     /// <summary>

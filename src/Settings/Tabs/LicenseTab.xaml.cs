@@ -23,6 +23,12 @@ public partial class LicenseTab : UserControl
     /// </summary>
     private bool _isActivating;
     private const string PurchaseUrl = "https://shop.example/buy";
+    /// <summary>
+    /// The billing-portal API; the CYVANOR_API_URL environment variable replaces its base when set.
+    /// </summary>
+    private static readonly string PortalApiUrl =
+        (Environment.GetEnvironmentVariable("CYVANOR_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://shop.example/manager/api")
+        + "/payment/create-portal.php";
 
     public LicenseTab()
     {
@@ -538,7 +544,7 @@ public partial class LicenseTab : UserControl
 
             // POST with no body; the request carries only the token header.
             var response = await httpClient.PostAsync(
-                "https://shop.example/manager/api/payment/create-portal.php",
+                PortalApiUrl,
                 null);
 
             if (response.IsSuccessStatusCode)
