@@ -20,7 +20,10 @@ namespace CyvaNor.Updates
     public class UpdateManager : IDisposable
     {
         private const string LOG_CLASS = "UpdateManager";
-        private const string UpdateCheckUrl = "https://app-updates.example/manager/api/update/check.php";
+        // CYVANOR_API_URL, when set, replaces the "https://<host>/manager/api" base.
+        private static readonly string UpdateCheckUrl =
+            (Environment.GetEnvironmentVariable("CYVANOR_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://app-updates.example/manager/api")
+            + "/update/check.php";
 
         // Shared HttpClient instance to prevent connection pool exhaustion
         // HttpClient is thread-safe and designed to be shared across requests
