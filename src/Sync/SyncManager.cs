@@ -221,7 +221,6 @@ public class SyncManager
             }
             if (page.CategoryOrder.Count > 0 && !page.CategoryOrder.SequenceEqual(library.GetCategoryOrder()))
                 library.SetCategoryOrder(page.CategoryOrder);
-            library.SaveSnippets();
         }
         finally
         {
