@@ -5,6 +5,8 @@ using CyvaNor.Auth;
 using CyvaNor.Licensing;
 using CyvaNor.Models;
 using CyvaNor.Settings;
+using CyvaNor.Snippets;
+using CyvaNor.Sync;
 using CyvaNor.Utilities;
 
 namespace CyvaNor;
@@ -16,9 +18,13 @@ namespace CyvaNor;
 public partial class App : Application
 {
     private SingleInstanceManager? _singleInstance;
+    private static Task<bool> _sessionRestore = Task.FromResult(false);
 
     /// <summary>The one settings instance, shared with every window and tab.</summary>
     public static AppSettings Settings { get; private set; } = new();
+
+    /// <summary>The one snippet library, shared with every window and with cloud sync.</summary>
+    public static SnippetManager SnippetManager { get; } = new();
 
     /// <summary>The licence manager of this run, created by the licence gate at start.</summary>
     public static LicenseManager? LicenseManager { get; private set; }
@@ -57,6 +63,8 @@ public partial class App : Application
         ApiClientBase.WarmUp();
 
         Settings = LoadSettings();
+        SnippetManager.Load();
+        SyncManager.Instance.SnippetManager = SnippetManager;
 
         // ShutdownMode stays OnExplicitShutdown until the main window shows, so closing the
         // activation dialog does not end the app by itself.
@@ -70,11 +78,16 @@ public partial class App : Application
         MainWindow = window;
         ShutdownMode = ShutdownMode.OnLastWindowClose;
         window.Show();
+
+        // Sync starts once the session is restored, and only with cloud sync.
+        await _sessionRestore;
+        await SyncManager.Instance.InitializeAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         SaveSettings();
+        SyncManager.Instance.Shutdown();
         LicenseManager?.Dispose();
         _singleInstance?.Dispose();
         base.OnExit(e);
@@ -89,14 +102,12 @@ public partial class App : Application
     {
         LicenseManager = new LicenseManager();
         var status = LicenseManager.CheckLocalLicenseOnly();
-        if (status != null)
+        _sessionRestore = AuthManager.Instance.InitializeAsync();
+        if (status == null)
         {
-            // Licensed on this machine: the session is restored without holding up the start.
-            _ = AuthManager.Instance.InitializeAsync();
-        }
-        else
-        {
-            await AuthManager.Instance.InitializeAsync();
+            // No licence on this machine: a restored session with a subscription may allow use.
+            // With a licence, the session is restored without holding up the start.
+            await _sessionRestore;
             status = AuthManager.Instance.IsLoggedIn && AuthManager.Instance.HasActiveSubscription
                 ? LicenseStatus.SubscriptionActive(AuthManager.Instance.Subscription)
                 : await LicenseManager.CheckLicenseAsync(fastStartup: true);

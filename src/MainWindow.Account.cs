@@ -1,5 +1,6 @@
 using System.Windows;
 using CyvaNor.Auth;
+using CyvaNor.Sync;
 using CyvaNor.Utilities;
 
 namespace CyvaNor;
@@ -9,11 +10,24 @@ namespace CyvaNor;
 /// </summary>
 public partial class MainWindow
 {
-    /// <summary>Opens the sign-in dialog.</summary>
-    private void AccountButton_Click(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// Opens the account when signed in, the sign-in dialog otherwise. A sign-in starts cloud
+    /// sync; a sign-out rechecks the licence.
+    /// </summary>
+    private async void AccountButton_Click(object sender, RoutedEventArgs e)
     {
         DebugLog.LogMethodEntry("MainWindow", nameof(AccountButton_Click));
+        if (AuthManager.Instance.IsLoggedIn)
+        {
+            var account = new AccountDialog { Owner = this };
+            account.ShowDialog();
+            if (account.SignedOut && App.LicenseManager != null)
+                App.UpdateLicenseStatus(await App.LicenseManager.CheckLicenseAsync());
+            return;
+        }
+
         var dialog = new LoginDialog { Owner = this };
-        dialog.ShowDialog();
+        if (dialog.ShowDialog() == true)
+            await SyncManager.Instance.InitializeAsync();
     }
 }
