@@ -7,6 +7,7 @@ using CyvaNor.Models;
 using CyvaNor.Settings;
 using CyvaNor.Snippets;
 using CyvaNor.Sync;
+using CyvaNor.Updates;
 using CyvaNor.Utilities;
 
 namespace CyvaNor;
@@ -25,6 +26,9 @@ public partial class App : Application
 
     /// <summary>The one snippet library, shared with every window and with cloud sync.</summary>
     public static SnippetManager SnippetManager { get; } = new();
+
+    /// <summary>The update checker, shared by every window.</summary>
+    public static UpdateManager UpdateManager { get; } = new();
 
     /// <summary>The licence manager of this run, created by the licence gate at start.</summary>
     public static LicenseManager? LicenseManager { get; private set; }
@@ -82,12 +86,14 @@ public partial class App : Application
         // Sync starts once the session is restored, and only with cloud sync.
         await _sessionRestore;
         await SyncManager.Instance.InitializeAsync();
+        await window.CheckForUpdatesAtStartAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         SaveSettings();
         SyncManager.Instance.Shutdown();
+        UpdateManager.Dispose();
         LicenseManager?.Dispose();
         _singleInstance?.Dispose();
         base.OnExit(e);
