@@ -79,6 +79,7 @@ public partial class MainWindow : Window, IStartupCommandHost
         {
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
+        PlaceOnPreferredMonitor();
 
         WindowState = (Settings.WindowMode ?? WindowMode.RememberLast) switch
         {
