@@ -644,5 +644,24 @@ namespace CyvaNor.Services
             int targetIndex = CalculateInsertIndex(tabBarBounds.X);
             return (true, targetIndex);
         }
+
+        /// <summary>
+        /// The first T below parent in the visual tree, depth-first with children in order; null
+        /// when there is none or parent is null.
+        /// </summary>
+        private static T? FindVisualChild<T>(DependencyObject? parent) where T : DependencyObject
+        {
+            if (parent == null)
+                return null;
+
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                var match = child as T ?? FindVisualChild<T>(child);
+                if (match != null)
+                    return match;
+            }
+            return null;
+        }
     }
 }

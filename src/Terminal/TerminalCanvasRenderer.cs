@@ -104,7 +104,7 @@ public class TerminalCanvasRenderer : FrameworkElement
     
     // StringBuilder pool — reduces GC pressure during text assembly
     private static readonly ObjectPool<StringBuilder> StringBuilderPool =
-        new(() => new StringBuilder(128), sb => { sb.Clear(); return true; }, maxPoolSize: 16);
+        new(() => new StringBuilder(128), sb => { sb.Clear(); return true; }, maxSize: 16);
 
     public TerminalCanvasRenderer()
     {

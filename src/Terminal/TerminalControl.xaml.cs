@@ -60,6 +60,7 @@ namespace CyvaNor.Terminal
             DebugLog.LogMethodExit(nameof(TerminalControl), nameof(ApplyShellStyle));
         }
         private bool _isSearchVisible;
+        private volatile bool _searchQueued;
         private List<SearchMatch> _searchMatches = new();
         private int _currentMatchIndex = -1;
         private string _lastSearchText = "";
@@ -484,9 +485,12 @@ namespace CyvaNor.Terminal
             _contentChanged = true;
             _pendingUpdateCount++;
 
-            if (_isSearchVisible && !string.IsNullOrEmpty(_lastSearchText))
+            // Updates arrive on the console's reader thread, and the search touches controls, so
+            // it runs on the UI thread, at most one queued at a time.
+            if (_isSearchVisible && !string.IsNullOrEmpty(_lastSearchText) && !_searchQueued)
             {
-                PerformSearch(_lastSearchText);
+                _searchQueued = true;
+                Dispatcher.BeginInvoke(() => { _searchQueued = false; PerformSearch(_lastSearchText); });
             }
             _cursorVisible = true;
         }
@@ -1141,7 +1145,7 @@ namespace CyvaNor.Terminal
                     _tab.Write("\r");
                     e.Handled = true;
                     break;
-                case Key.Backspace:
+                case Key.Back:
                     // Backspace over a selection deletes it through cursor moves. If no delete
                     // info is available, the selection is cleared and a single BS is sent.
                     if (CanvasRenderer.HasSelection)

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CyvaNor.Settings;
 using CyvaNor.Utilities;
+using CyvaNor.ViewModels;
 
 namespace CyvaNor.Terminal;
 
@@ -158,6 +159,10 @@ public partial class TerminalPane : UserControl
     public event Action<TerminalPane>? CloseRequested;
     public event Action<TerminalPane>? Activated;
     public event Action<TerminalPane, TerminalPane, DropZone>? PaneDropped;
+    /// <summary>
+    /// A tab dragged from the tab bar was dropped on this pane, in the given zone.
+    /// </summary>
+    public event Action<TerminalPane, TerminalTab, DropZone>? TabDropped;
     public event Action<string>? HistoryItemAdded;
     public event Action<TerminalPane>? DragStarted;
     public event Action<TerminalPane>? DragEnded;
@@ -565,6 +570,10 @@ public partial class TerminalPane : UserControl
                 var dropZone = GetDropZone(e.GetPosition(this), new Size(ActualWidth, ActualHeight));
                 PaneDropped?.Invoke(dragged, this, dropZone);
             }
+        }
+        else if (e.Data.GetData("TabViewModel") is TabViewModel tabItem)
+        {
+            TabDropped?.Invoke(this, tabItem.Tab, GetDropZone(e.GetPosition(this), new Size(ActualWidth, ActualHeight)));
         }
         if (hideZonesAfter)
             HideDropZones();
