@@ -256,7 +256,8 @@ public partial class ShellStylesTab : UserControl
             return;
         }
         
-        string fontFamily = FontFamilyCombo.Text;
+        // Text is updated only after SelectionChanged is raised, so the picked item is read.
+        string fontFamily = (FontFamilyCombo.SelectedItem as ComboBoxItem)?.Content as string ?? "";
         // Empty text is ignored, so the style never receives an empty font family.
         if (string.IsNullOrEmpty(fontFamily))
         {
