@@ -310,8 +310,9 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     private void Tab_MouseMove(object sender, MouseEventArgs e)
     {
         var element = (FrameworkElement)sender;
-        if (e.LeftButton != MouseButtonState.Pressed || _tabBarController.IsDragging ||
-            _pressedItem == null || element.DataContext != _pressedItem)
+        if (e.LeftButton != MouseButtonState.Pressed)
+            _pressedItem = null;
+        if (_pressedItem == null || _tabBarController.IsDragging || element.DataContext != _pressedItem)
             return;
         var moved = _tabBarController.DragStartPoint - e.GetPosition(null);
         if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance &&

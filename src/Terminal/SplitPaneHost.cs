@@ -132,7 +132,8 @@ public class SplitPaneHost : ContentControl
                     Background = SplitterBrush,
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     VerticalAlignment = VerticalAlignment.Stretch,
-                    ResizeBehavior = GridResizeBehavior.PreviousAndNext
+                    ResizeBehavior = GridResizeBehavior.PreviousAndNext,
+                    ResizeDirection = columns ? GridResizeDirection.Columns : GridResizeDirection.Rows
                 };
                 if (columns) splitter.Width = 4; else splitter.Height = 4;
                 splitter.DragCompleted += (_, _) => StoreRatios(grid, branch, columns);

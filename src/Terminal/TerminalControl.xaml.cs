@@ -490,7 +490,11 @@ namespace CyvaNor.Terminal
             if (_isSearchVisible && !string.IsNullOrEmpty(_lastSearchText) && !_searchQueued)
             {
                 _searchQueued = true;
-                Dispatcher.BeginInvoke(() => { _searchQueued = false; PerformSearch(_lastSearchText); });
+                Dispatcher.BeginInvoke(() =>
+                {
+                    _searchQueued = false;
+                    if (_isSearchVisible) PerformSearch(_lastSearchText);
+                });
             }
             _cursorVisible = true;
         }
