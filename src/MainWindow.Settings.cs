@@ -1,6 +1,5 @@
 using System.Windows;
 using CyvaNor.Settings;
-using CyvaNor.Terminal;
 using CyvaNor.Utilities;
 
 namespace CyvaNor;
@@ -37,46 +36,7 @@ public partial class MainWindow
     private void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
         DebugLog.LogMethodEntry("MainWindow", "SettingsButton_Click");
-        // The one ShellStyleManager (ITabBarHost.ShellStyleManager) goes here once MainWindow holds it.
-        new SettingsWindow(Settings, null, _customCommandManager, _registrar, App.SaveSettings) { Owner = this }.ShowDialog();
-    }
-
-    /// <summary>
-    /// Runs a custom command that came with --command: a new tab in the command's folder, then,
-    /// once its shell has printed something (its prompt) or 10 s have passed, the command's
-    /// effective steps as ProjectLayoutApplier runs them: the step's delay, its text, and Enter as
-    /// two carriage returns 50 ms apart.
-    /// </summary>
-    private async Task RunCustomCommandAsync(TabManager tabManager, InstanceCommand command)
-    {
-        var custom = _customCommandManager.GetByName(command.CommandName ?? "");
-        if (custom == null)
-        {
-            DebugLog.LogWarning("MainWindow", $"Custom command '{command.CommandName}' not found");
-            return;
-        }
-
-        var tab = tabManager.CreateTab(command.WorkingDirectory ?? Environment.CurrentDirectory, null, true, command.Shell ?? Settings.DefaultShell);
-        tabManager.ActiveTab = tab;
-
-        var started = new TaskCompletionSource();
-        void OnOutput() => started.TrySetResult();
-        tab.BufferUpdated += OnOutput;
-        await Task.WhenAny(started.Task, Task.Delay(10000));
-        tab.BufferUpdated -= OnOutput;
-
-        foreach (var step in custom.GetEffectiveSteps())
-        {
-            if (step.DelayAfterMs > 0)
-                await Task.Delay(step.DelayAfterMs);
-            tab.Write(step.Text);
-            if (step.SendEnter)
-            {
-                tab.Write("\r");
-                await Task.Delay(50);
-                tab.Write("\r");
-            }
-        }
-        DebugLog.LogEvent("MainWindow", "CustomCommandRun", custom.Name);
+        new SettingsWindow(Settings, _shellStyleManager!, _customCommandManager, _registrar, _trustedLayoutManager, App.SaveSettings)
+            { Owner = this }.ShowDialog();
     }
 }

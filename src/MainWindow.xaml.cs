@@ -121,6 +121,7 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
         // A null shell is Command Prompt.
         HomeScreen.NewSessionRequested += () => OpenTab(null, "cmd.exe");
         HomeScreen.ShellSessionRequested += shell => OpenTab(null, shell ?? "cmd.exe");
+        InitializeProjects();
 
         TerminalView.HistoryItemAdded += _ => ((ITabBarHost)this).RefreshHistorySidebar();
         SplitView.HistoryItemAdded += _ => ((ITabBarHost)this).RefreshHistorySidebar();
@@ -161,7 +162,13 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     {
         DebugLog.LogEvent("MainWindow", "ExecuteInstanceCommand",
             $"CommandName={command.CommandName}, Dir={command.WorkingDirectory}, Exec={command.DirectExec}, Shell={command.Shell}");
-        if (command.Shell != null || command.DirectExec != null)
+        if (command.CommandName != null)
+        {
+            // A custom command runs its steps in a new tab, as a layout's startup entry would.
+            var tab = OpenTab(command.WorkingDirectory, command.Shell ?? Settings.DefaultShell);
+            _ = RunWhenStartedAsync(tab, [new LayoutStartupCommand { ExplorerCommand = command.CommandName }]);
+        }
+        else if (command.Shell != null || command.DirectExec != null)
         {
             var tab = OpenTab(command.WorkingDirectory, command.Shell ?? Settings.DefaultShell);
             if (command.DirectExec != null)

@@ -1,4 +1,5 @@
 using System.Windows;
+using CyvaNor.Layouts;
 using CyvaNor.Models;
 
 namespace CyvaNor.Settings;
@@ -8,15 +9,19 @@ namespace CyvaNor.Settings;
 /// </summary>
 public partial class SettingsWindow : Window
 {
-    /// <param name="shellStyleManager">The one the terminals use; without it the Shell Styles tab stays empty.</param>
+    /// <param name="shellStyleManager">The one the terminals use.</param>
+    /// <param name="trustedLayoutManager">The one the layout trust prompt uses.</param>
     /// <param name="saveSettings">Writes the shared AppSettings to settings.json.</param>
-    public SettingsWindow(AppSettings appSettings, ShellStyleManager? shellStyleManager,
-        ICustomCommandManager commandManager, ExplorerCommandRegistrar registrar, Action saveSettings)
+    public SettingsWindow(AppSettings appSettings, ShellStyleManager shellStyleManager,
+        ICustomCommandManager commandManager, ExplorerCommandRegistrar registrar,
+        TrustedLayoutManager trustedLayoutManager, Action saveSettings)
     {
         InitializeComponent();
         GeneralTab.Initialize(registrar, appSettings, saveSettings);
-        if (shellStyleManager != null)
-            ShellStylesTab.Initialize(shellStyleManager);
+        ShellStylesTab.Initialize(shellStyleManager);
         CustomCommandsTab.Initialize(commandManager, registrar);
+        TrustedLayoutsTab.Initialize(trustedLayoutManager);
+        // No other tab shows the licence, so a licence change has nothing else to refresh.
+        LicenseTab.Initialize(() => { });
     }
 }
