@@ -130,6 +130,7 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
         };
         SplitView.ExtractRequested += ExtractPane;
         SplitView.TabDropped += AddTabToShownSplit;
+        InitializeSidebar();
 
         PlaceSidebar();
         PlaceWindow();
@@ -359,12 +360,7 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     private void NewTabInFolderButton_Click(object sender, RoutedEventArgs e) => _tabBarController.CreateTabInFolder();
     private void TabScrollViewer_Changed(object sender, RoutedEventArgs e) => _tabBarController.UpdateButtonVisibility();
 
-    /// <summary>
-    /// Left for the history sidebar.
-    /// </summary>
-    void ITabBarHost.RefreshHistorySidebar()
-    {
-    }
+    void ITabBarHost.RefreshHistorySidebar() => RefreshHistoryPanel();
 
     void ITabBarHost.UpdateHomeScreenVisibility() => UpdateHomeScreenVisibility();
     void ITabBarHost.InvokeOnUI(Action action) => Dispatcher.Invoke(action);
