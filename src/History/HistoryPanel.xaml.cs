@@ -64,7 +64,6 @@ public partial class HistoryPanel : UserControl
             PinnedList.Children.Add(button);
         }
 
-        OutputHeader.Text = _tab == null ? "TAB OUTPUT" : $"TAB OUTPUT: {_tab.Title}";
         OutputList.Children.Clear();
         if (_tab == null) return;
         // The tab keeps every add, newest first; a text added again shows once, at its newest

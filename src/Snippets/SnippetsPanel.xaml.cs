@@ -42,10 +42,11 @@ public partial class SnippetsPanel : UserControl
 
     /// <summary>
     /// The library is followed only while the panel is shown, so a closed window leaves no handler
-    /// on it.
+    /// on it. A repeated Loaded adds no second handler.
     /// </summary>
     private void SnippetsPanel_Loaded(object sender, RoutedEventArgs e)
     {
+        _snippetManager.OnSnippetsChanged -= OnSnippetsChanged;
         _snippetManager.OnSnippetsChanged += OnSnippetsChanged;
         Render();
     }
