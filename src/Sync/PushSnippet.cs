@@ -1,47 +1,13 @@
-using System.Text.Json.Serialization;
 using CyvaNor.Snippets;
 
 namespace CyvaNor.Sync;
 
 /// <summary>
-/// The wire form of a snippet in sync pushes and pulls (camelCase). A snippet deleted on one side
-/// travels by name with Deleted set.
+/// The wire form of a snippet in sync pushes and pulls: a Snippet with its own JSON names. A
+/// snippet deleted on one side travels by name with IsDeleted ("deleted") set.
 /// </summary>
-public class PushSnippet
+public class PushSnippet : Snippet
 {
-    [JsonPropertyName("name")]
-    public string Name { get; set; } = "";
-
-    [JsonPropertyName("command")]
-    public string Command { get; set; } = "";
-
-    [JsonPropertyName("category")]
-    public string Category { get; set; } = "";
-
-    [JsonPropertyName("description")]
-    public string? Description { get; set; }
-
-    [JsonPropertyName("tags")]
-    public List<string> Tags { get; set; } = new();
-
-    [JsonPropertyName("order")]
-    public int Order { get; set; }
-
-    [JsonPropertyName("autoSubmit")]
-    public bool AutoSubmit { get; set; }
-
-    [JsonPropertyName("simulateTyping")]
-    public bool SimulateTyping { get; set; }
-
-    [JsonPropertyName("typingDelayMs")]
-    public int TypingDelayMs { get; set; } = 2;
-
-    [JsonPropertyName("allowPopupEditing")]
-    public bool AllowPopupEditing { get; set; }
-
-    [JsonPropertyName("deleted")]
-    public bool Deleted { get; set; }
-
     /// <summary>The wire form of a library snippet or of a pending delete (IsDeleted).</summary>
     public static PushSnippet From(Snippet snippet) => new()
     {
@@ -55,7 +21,7 @@ public class PushSnippet
         SimulateTyping = snippet.SimulateTyping,
         TypingDelayMs = snippet.TypingDelayMs,
         AllowPopupEditing = snippet.AllowPopupEditing,
-        Deleted = snippet.IsDeleted
+        IsDeleted = snippet.IsDeleted
     };
 
     /// <summary>A library snippet with these fields.</summary>

@@ -206,7 +206,7 @@ public class SyncManager
             foreach (var remote in page.Snippets)
             {
                 var local = library.GetByName(remote.Name);
-                if (remote.Deleted)
+                if (remote.IsDeleted)
                 {
                     if (local != null) library.DeleteSnippet(local, fromSync: true);
                 }
