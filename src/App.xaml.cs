@@ -20,6 +20,7 @@ public partial class App : Application
 {
     private SingleInstanceManager? _singleInstance;
     private static Task<bool> _sessionRestore = Task.FromResult(false);
+    private static bool _settingsLoaded;
 
     /// <summary>The one settings instance, shared with every window and tab.</summary>
     public static AppSettings Settings { get; private set; } = new();
@@ -67,6 +68,7 @@ public partial class App : Application
         ApiClientBase.WarmUp();
 
         Settings = LoadSettings();
+        _settingsLoaded = true;
         SnippetManager.Load();
         SyncManager.Instance.SnippetManager = SnippetManager;
 
@@ -166,9 +168,10 @@ public partial class App : Application
         return new AppSettings();
     }
 
-    /// <summary>Writes the shared settings to settings.json.</summary>
+    /// <summary>Writes the shared settings to settings.json, once this run has loaded them.</summary>
     public static void SaveSettings()
     {
+        if (!_settingsLoaded) return;
         var json = JsonConfig.SafeSerialize(Settings);
         if (json == null) return;
         try

@@ -9,7 +9,7 @@ namespace CyvaNor;
 /// </summary>
 public partial class MainWindow
 {
-    private readonly CustomCommandManager _customCommandManager = LoadCustomCommands();
+    private static readonly CustomCommandManager _customCommandManager = LoadCustomCommands();
     private readonly ExplorerCommandRegistrar _registrar = new();
 
     private static CustomCommandManager LoadCustomCommands()

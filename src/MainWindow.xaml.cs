@@ -27,9 +27,10 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     private static ShellStyleManager? _shellStyleManager;
     private static bool _tabsFileTaken;
 
-    private readonly HistoryManager _historyManager;
-    private readonly TrustedLayoutManager _trustedLayoutManager;
-    private readonly RecentProjectsManager _recentProjectsManager;
+    /// <summary>One of each for the process, shared by every window and the settings window.</summary>
+    private static readonly HistoryManager _historyManager = new(AppPaths.PinnedHistoryPath);
+    private static readonly TrustedLayoutManager _trustedLayoutManager = new(AppPaths.TrustedLayoutsPath);
+    private static readonly RecentProjectsManager _recentProjectsManager = new(AppPaths.RecentProjectsPath);
     private readonly TabManager _tabManager;
     private readonly TabBarController _tabBarController;
     private readonly KeyboardShortcutService _shortcuts;
@@ -63,6 +64,13 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     SplitPaneHost IKeyboardShortcutHost.SplitView => SplitView;
     TerminalControl IKeyboardShortcutHost.TerminalView => TerminalView;
 
+    static MainWindow()
+    {
+        _historyManager.Load();
+        _trustedLayoutManager.Load();
+        _recentProjectsManager.Load();
+    }
+
     /// <param name="startup">The command line of the first window.</param>
     /// <param name="handedTab">A running tab moved here from another window.</param>
     public MainWindow(InstanceCommand? startup = null, TerminalTab? handedTab = null)
@@ -74,9 +82,6 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
         host.InitialDirectExec = startup?.DirectExec;
         host.InitialShell = startup?.Shell;
         _startupDirectory = startup?.WorkingDirectory;
-
-        _historyManager = new HistoryManager(AppPaths.PinnedHistoryPath);
-        _historyManager.Load();
 
         if (_shellStyleManager == null)
         {
@@ -113,10 +118,6 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
             _tabManager.ActiveTab = handedTab;
         }
 
-        _trustedLayoutManager = new TrustedLayoutManager(AppPaths.TrustedLayoutsPath);
-        _trustedLayoutManager.Load();
-        _recentProjectsManager = new RecentProjectsManager(AppPaths.RecentProjectsPath);
-        _recentProjectsManager.Load();
         HomeScreen.SetRecentProjectsManager(_recentProjectsManager);
         // A null shell is Command Prompt.
         HomeScreen.NewSessionRequested += () => OpenTab(null, "cmd.exe");

@@ -54,8 +54,9 @@ public class TrustedLayoutManager
         {
             var json = File.ReadAllText(_filePath);
             var loaded = JsonConfig.SafeDeserialize<List<TrustedLayout>>(json);
-            // A null or empty result counts as unusable and falls back to the backup.
-            if (loaded != null && loaded.Count > 0)
+            // A null result (the file could not be parsed) falls back to the backup; an empty list
+            // loads as empty.
+            if (loaded != null)
             {
                 foreach (var trusted in loaded)
                 {

@@ -81,9 +81,9 @@ namespace CyvaNor.Projects
                 var json = File.ReadAllText(_filePath);
                 var projects = JsonConfig.SafeDeserialize<List<RecentProject>>(json);
 
-                // A null or empty list falls back to the backup. A list whose folders have all
-                // vanished is not empty here, so the backup is skipped and nothing loads.
-                if (projects != null && projects.Count > 0)
+                // A null list (the file could not be parsed) falls back to the backup. An empty list,
+                // or one whose folders have all vanished, loads as empty.
+                if (projects != null)
                 {
                     // Filter out projects that no longer exist
                     var validProjects = projects.Where(p => Directory.Exists(p.DirectoryPath)).ToList();

@@ -653,7 +653,7 @@ public class TabManager : IDisposable
 
     /// <summary>
     /// Tabs are appended to, never cleared, so this is meant for a manager with no tabs yet.
-    /// Whenever the main file is missing, unreadable or yields no valid tab, the backup is tried.
+    /// Whenever the main file is missing, unreadable or cannot be parsed, the backup is tried.
     /// </summary>
     public void LoadState()
     {
@@ -702,8 +702,9 @@ public class TabManager : IDisposable
             DebugLog.LogState(nameof(TabManager), $"Read {json.Length} characters from file");
             
             var state = JsonConfig.SafeDeserialize<TabManagerState>(json);
-            // A state with no tabs counts as a failure, so LoadState moves on to the backup.
-            if (state?.Tabs != null && state.Tabs.Count > 0)
+            // Only a state that cannot be parsed counts as a failure, so LoadState moves on to the
+            // backup; a state with no tabs loads no tab.
+            if (state?.Tabs != null)
             {
                 DebugLog.LogState(nameof(TabManager), $"Deserialized state: {state.Tabs.Count} tabs, {state.TabBarOrder?.Count ?? 0} tab bar items, ActiveItemId={state.ActiveItemId ?? "null"}");
                 
@@ -742,7 +743,7 @@ public class TabManager : IDisposable
                 {
                     DebugLog.LogWarning(nameof(TabManager), "No valid tabs loaded");
                     DebugLog.LogMethodExit(nameof(TabManager), nameof(TryLoadFromPath), "No valid tabs");
-                    return false;
+                    return true;
                 }
                 
                 DebugLog.LogState(nameof(TabManager), $"Successfully loaded {Tabs.Count} tabs");
@@ -810,7 +811,7 @@ public class TabManager : IDisposable
                 DebugLog.LogMethodExit(nameof(TabManager), nameof(TryLoadFromPath), "Success");
                 return true;
             }
-            DebugLog.LogWarning(nameof(TabManager), "Deserialized state is null or has no tabs");
+            DebugLog.LogWarning(nameof(TabManager), "Deserialized state is null or has no tab list");
         }
         catch (Exception ex)
         {

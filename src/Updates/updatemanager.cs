@@ -170,6 +170,7 @@ namespace CyvaNor.Updates
                 }
 
                 // Save last check time
+                _settings = LoadSettings();
                 _settings.LastCheckTime = DateTime.UtcNow;
                 if (!string.IsNullOrEmpty(result.LatestVersion))
                 {
@@ -535,6 +536,7 @@ namespace CyvaNor.Updates
         public void DismissUpdate(string version)
         {
             DebugLog.LogMethodEntry(LOG_CLASS, nameof(DismissUpdate), $"Version={version}");
+            _settings = LoadSettings();
             _settings.DismissedVersion = version;
             SaveSettings();
             DebugLog.LogMethodExit(LOG_CLASS, nameof(DismissUpdate), "");

@@ -35,6 +35,12 @@ public class RecentProjectsManagerTests
         Assert.Equal(b, kept.DirectoryPath);
         Assert.True(kept.IsPinned);
         Assert.True(kept.HasLayoutFile);
+
+        reloaded.TogglePin(kept);
+        reloaded.ClearNonPinned(); // the save copies the one-entry file to .backup
+        var cleared = new RecentProjectsManager(path);
+        cleared.Load();
+        Assert.Empty(cleared.GetAll());
     }
 
     [Fact]

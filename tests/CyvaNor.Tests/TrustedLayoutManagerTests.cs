@@ -41,14 +41,14 @@ public class TrustedLayoutManagerTests
         Assert.Equal("one", reloaded.GetByDirectory(first)!.LayoutName);
         Assert.Equal(TrustStatus.Trusted, reloaded.CheckTrust(second, "h2"));
 
-        File.WriteAllText(path, "[ damaged");
-        var recovered = new TrustedLayoutManager(path);
-        recovered.Load();
-        Assert.Equal(first, Assert.Single(recovered.GetAll()).DirectoryPath);
-
-        recovered.RevokeAll();
+        reloaded.RevokeAll(); // the save copies both entries to .backup
         var cleared = new TrustedLayoutManager(path);
         cleared.Load();
         Assert.Empty(cleared.GetAll());
+
+        File.WriteAllText(path, "[ damaged");
+        var recovered = new TrustedLayoutManager(path);
+        recovered.Load();
+        Assert.Equal(new[] { first, second }, recovered.GetAll().Select(t => t.DirectoryPath));
     }
 }

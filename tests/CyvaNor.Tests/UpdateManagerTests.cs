@@ -35,6 +35,22 @@ public class UpdateManagerTests
     }
 
     [Fact]
+    public void DismissingKeepsTheSwitchTurnedOffAfterTheManagerWasCreated()
+    {
+        new UpdateSettings().Save();
+        var manager = new UpdateManager();
+        var turnedOff = UpdateSettings.Load(); // as the General tab's switch does
+        turnedOff.AutoCheckEnabled = false;
+        turnedOff.Save();
+
+        manager.DismissUpdate("3.0.0");
+
+        var saved = UpdateSettings.Load();
+        Assert.False(saved.AutoCheckEnabled);
+        Assert.Equal("3.0.0", saved.DismissedVersion);
+    }
+
+    [Fact]
     public async Task CheckRefusesTheUnsignedAnswerAndReportsNoInternetWhenNothingListens()
     {
         new UpdateSettings().Save();

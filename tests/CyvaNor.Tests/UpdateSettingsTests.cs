@@ -3,6 +3,7 @@ using CyvaNor.Utilities;
 
 namespace CyvaNor.Tests;
 
+[Collection("VendorApi")] // shares update_settings.json with UpdateManagerTests
 public class UpdateSettingsTests
 {
     [Fact]
