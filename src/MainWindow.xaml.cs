@@ -351,9 +351,10 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
 
     private void TabBar_Drop(object sender, DragEventArgs e)
     {
-        if (e.Data.GetData("TabViewModel") is TabBarItemViewModel item && _tabManager.TabBarOrder.Contains(item.Id) &&
-            _tabBarController.LastDragTargetIndex >= 0)
-            _tabManager.MoveTabBarItem(item.Id, _tabBarController.LastDragTargetIndex);
+        // The insert index counts the dragged item in place; past it, its final place is one less.
+        var index = _tabBarController.LastDragTargetIndex;
+        if (e.Data.GetData("TabViewModel") is TabBarItemViewModel item && _tabManager.TabBarOrder.Contains(item.Id) && index >= 0)
+            _tabManager.MoveTabBarItem(item.Id, index > _tabManager.TabBarOrder.IndexOf(item.Id) ? index - 1 : index);
         e.Handled = true;
     }
 
@@ -405,7 +406,7 @@ public partial class MainWindow : Window, IStartupCommandHost, ITabBarHost, IKey
     {
         Width = Settings.WindowWidth;
         Height = Settings.WindowHeight;
-        if (Settings.WindowLeft >= 0 && Settings.WindowTop >= 0)
+        if (Settings.WindowLeft != -1 && Settings.WindowTop != -1)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = Settings.WindowLeft;

@@ -235,11 +235,11 @@ public partial class AccountDialog : Window
             apiClient.SetAccessToken(await AuthManager.Instance.GetAccessTokenAsync());
 
             var (success, error) = await apiClient.ResendVerificationAsync();
-            // The API's error text is shown as-is. The early return still runs finally, which
-            // clears the overlay.
-            if (error != null)
+            // The API's error text, or a refusal's own, is shown as-is. The early return still runs
+            // finally, which clears the overlay.
+            if (error != null || success?.Success != true)
             {
-                MessageBox.Show(error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(error ?? success?.Error ?? "Failed to send verification email.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 

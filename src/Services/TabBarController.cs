@@ -599,7 +599,7 @@ namespace CyvaNor.Services
 
             var panel = FindVisualChild<StackPanel>(_host.TabBar);
             if (panel == null)
-                return _tabManager.TabBarOrder.Count - 1; // Fallback to end
+                return _tabManager.TabBarOrder.Count; // Fallback to end
 
             // Walks item widths from x = 0 and returns the index of the first item whose centre
             // lies right of the cursor. Children that are not FrameworkElements are skipped and
@@ -623,7 +623,7 @@ namespace CyvaNor.Services
             }
 
             // Cursor is after all items
-            return _tabManager.TabBarOrder.Count - 1;
+            return _tabManager.TabBarOrder.Count;
         }
 
         /// <summary>

@@ -12,7 +12,20 @@ public static class ShellDetector
     {
         var id = shellId.Trim().ToLowerInvariant();
         if (id.Length == 0 || id == "cmd.exe") return true;
+        if (FindInFolders(id) != null) return true;
 
+        // Git Bash's folder is usually not on PATH, and System32 holds WSL's bash.exe, so only the
+        // Git folders count for it.
+        return id != "bash.exe" && IsOnPath(id);
+    }
+
+    /// <summary>
+    /// The shell's file in one of the folders it installs to; null when it is in none of them or
+    /// is not one of these shells.
+    /// </summary>
+    public static string? FindInFolders(string shellId)
+    {
+        var id = shellId.Trim().ToLowerInvariant();
         var system32 = Environment.GetFolderPath(Environment.SpecialFolder.System);
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
@@ -28,11 +41,7 @@ public static class ShellDetector
             "wsl.exe" => [Path.Combine(system32, "wsl.exe")],
             _ => []
         };
-        if (candidates.Any(File.Exists)) return true;
-
-        // Git Bash's folder is usually not on PATH, and System32 holds WSL's bash.exe, so only the
-        // Git folders count for it.
-        return id != "bash.exe" && IsOnPath(id);
+        return candidates.FirstOrDefault(File.Exists);
     }
 
     private static bool IsOnPath(string exeName)

@@ -6,8 +6,8 @@ using VendorApi;
 namespace CyvaNor.Tests;
 
 /// <summary>
-/// Points the app data folder (ApplicationData follows XDG_CONFIG_HOME on Linux) at a fresh temp
-/// folder, and CYVANOR_API_URL at the stand-in's port, before any test touches the app's classes.
+/// Points the app data folders (ApplicationData and LocalApplicationData follow XDG_CONFIG_HOME and
+/// XDG_DATA_HOME on Linux) at a fresh temp folder, and CYVANOR_API_URL at the stand-in's port, before any test touches the app's classes.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -19,6 +19,7 @@ internal static class TestEnvironment
         var root = Path.Combine(Path.GetTempPath(), "cyvanor-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
