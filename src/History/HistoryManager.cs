@@ -53,7 +53,7 @@ public class HistoryManager : IHistoryManager
             {
                 var json = File.ReadAllText(_pinnedPath);
                 var loaded = JsonConfig.SafeDeserialize<List<HistoryItem>>(json);
-                if (loaded != null && loaded.Count > 0)
+                if (loaded != null)
                 {
                     foreach (var item in loaded)
                     {
@@ -65,7 +65,7 @@ public class HistoryManager : IHistoryManager
                 }
                 else if (File.Exists(_backupPath))
                 {
-                    // Primary file empty/corrupt, try backup
+                    // Primary file could not be parsed, try backup; an empty list loads as empty
                     TryLoadFromBackup();
                 }
             }

@@ -62,12 +62,20 @@ public class HistoryManagerTests
     }
 
     [Fact]
-    public void DamagedFileIsRecoveredFromBackup()
+    public void UnpinnedToEmptyStaysEmptyAndDamagedFileIsRecoveredFromBackup()
     {
         var path = NewPath();
         var manager = new HistoryManager(path);
-        manager.Pin(new HistoryItem { Text = "kept" });
-        manager.Pin(new HistoryItem { Text = "newer" }); // the save copies the first version to .backup
+        var kept = new HistoryItem { Text = "kept" };
+        var newer = new HistoryItem { Text = "newer" };
+        manager.Pin(kept);
+        manager.Pin(newer);
+        manager.Unpin(newer);
+        manager.Unpin(kept); // the save copies ["kept"] to .backup and writes []
+
+        var emptied = new HistoryManager(path);
+        emptied.Load();
+        Assert.Empty(emptied.PinnedItems);
 
         File.WriteAllText(path, "{ not json");
 
