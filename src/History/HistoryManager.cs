@@ -86,7 +86,7 @@ public class HistoryManager : IHistoryManager
 
             var json = File.ReadAllText(_backupPath);
             var loaded = JsonConfig.SafeDeserialize<List<HistoryItem>>(json);
-            // Unlike the main file, an empty backup list is accepted here and simply adds nothing.
+            // An empty backup list is accepted and simply adds nothing.
             if (loaded != null)
             {
                 foreach (var item in loaded)
