@@ -190,6 +190,8 @@ public class HistoryManager : IHistoryManager
     {
         if (item.IsPinned)
         {
+            // The flag is cleared as in Unpin, so a later Pin accepts the item again.
+            item.IsPinned = false;
             PinnedItems.Remove(item);
             Save();
             PinnedItemsChanged?.Invoke();

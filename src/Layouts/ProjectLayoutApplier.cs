@@ -553,16 +553,15 @@ namespace CyvaNor.Layouts
                         {
                             stepIndex++;
                             DebugLog.LogState(ClassName, $"Executing step {stepIndex}/{steps.Count}: {step.Text}");
-                            // Each step's DelayAfterMs is awaited before that step's text is
-                            // written. A delay on the first step therefore holds back the whole
-                            // sequence, and the last step's delay also passes before the last text
-                            // is sent. The entry's WaitMs runs once, before all steps.
+                            // Each step's DelayAfterMs is awaited after that step's text is
+                            // written, so the next step waits for it. The entry's WaitMs runs
+                            // once, before all steps.
+                            await SendCommandToTab(tab, step.Text, step.SendEnter);
                             if (step.DelayAfterMs > 0)
                             {
                                 DebugLog.LogState(ClassName, $"Applying step delay: {step.DelayAfterMs}ms");
                                 await Task.Delay(step.DelayAfterMs);
                             }
-                            await SendCommandToTab(tab, step.Text, step.SendEnter);
                         }
                         return;
                     }

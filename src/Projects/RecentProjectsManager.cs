@@ -398,7 +398,7 @@ namespace CyvaNor.Projects
                 var project = new RecentProject
                 {
                     DirectoryPath = trusted.DirectoryPath,
-                    Name = trusted.LayoutName ?? Path.GetFileName(trusted.DirectoryPath) ?? trusted.DirectoryPath,
+                    Name = trusted.LayoutName ?? Path.GetFileName(normalizedPath) ?? trusted.DirectoryPath,
                     LastOpened = trusted.TrustedAt,
                     HasLayoutFile = true,
                     IsPinned = false

@@ -179,8 +179,8 @@ public class ShellStyleManager
                 var json = File.ReadAllText(path);
                 var styles = JsonSerializer.Deserialize<List<ShellStyle>>(json, JsonConfig.DefaultOptions);
                 // An empty list is treated like a missing file. Both fall through to
-                // InitializeDefaults, which replaces the file with the built-in set. The same
-                // happens after any read or parse exception.
+                // InitializeDefaults, which replaces the file with the built-in set. After a read
+                // or parse exception the built-in set is used without being written.
                 if (styles != null && styles.Count > 0)
                 {
                     lock (_lock)
@@ -206,6 +206,9 @@ public class ShellStyleManager
         catch (Exception ex)
         {
             DebugLog.LogException(ex, "ShellStyleManager.Load");
+            // The file that could not be read or parsed is kept for the next start.
+            InitializeDefaults(save: false);
+            return;
         }
 
         // Initialize with defaults
@@ -253,7 +256,7 @@ public class ShellStyleManager
         }
     }
 
-    private void InitializeDefaults()
+    private void InitializeDefaults(bool save = true)
     {
         DebugLog.LogMethodEntry(LogClass, "InitializeDefaults");
         
@@ -318,7 +321,8 @@ public class ShellStyleManager
         }
 
         // Called after the lock block; Save takes the lock itself for its snapshot.
-        Save();
+        if (save)
+            Save();
         DebugLog.LogMethodExit(LogClass, "InitializeDefaults", $"Created {_styles.Count} default styles");
     }
 

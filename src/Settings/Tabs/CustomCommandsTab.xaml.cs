@@ -266,15 +266,16 @@ public partial class CustomCommandsTab : UserControl
 			var wasRegistered = _registrar.IsRegistered(command.Name);
 
 			// Unregister runs before Update so the registrar still sees the old name on the
-			// command.
-			if (nameChanged && wasRegistered)
+			// command. If it fails, the command is left unchanged.
+			if (nameChanged && wasRegistered && _registrar.Unregister(command) != RegistrationResult.Success)
 			{
-				// Unregister with old name first
-				_registrar.Unregister(command);
+				SetStatus($"Failed to unregister '{command.Name}'.", true);
+				return;
 			}
 
 			// Update the command in the manager
 			_commandManager.Update(command, editDialog.Result);
+			var registerFailed = false;
 
 			if (nameChanged && wasRegistered)
 			{
@@ -282,14 +283,16 @@ public partial class CustomCommandsTab : UserControl
 				var updatedCommand = _commandManager.GetById(editDialog.Result.Id);
 				if (updatedCommand != null)
 				{
-					_registrar.Register(updatedCommand);
-					updatedCommand.IsRegistered = true;
+					registerFailed = _registrar.Register(updatedCommand) != RegistrationResult.Success;
+					updatedCommand.IsRegistered = !registerFailed;
 					_commandManager.Save();
 				}
 			}
 
 			RefreshCommandsList();
-			SetStatus($"Command '{editDialog.Result.Name}' updated.", false);
+			SetStatus(registerFailed
+				? $"Command '{editDialog.Result.Name}' updated, but registering it failed."
+				: $"Command '{editDialog.Result.Name}' updated.", registerFailed);
 			DebugLog.LogEvent("CustomCommandsTab", "CommandUpdated", editDialog.Result.Name);
 		}
 
@@ -311,10 +314,11 @@ public partial class CustomCommandsTab : UserControl
 
 		if (result == MessageBoxResult.Yes)
 		{
-			// Unregister first
-			if (_registrar.IsRegistered(command.Name))
+			// Unregister first; if that fails, the command is kept so its registration stays tracked
+			if (_registrar.IsRegistered(command.Name) && _registrar.Unregister(command) != RegistrationResult.Success)
 			{
-				_registrar.Unregister(command);
+				SetStatus($"Failed to unregister '{command.Name}'.", true);
+				return;
 			}
 
 			_commandManager.Remove(command);

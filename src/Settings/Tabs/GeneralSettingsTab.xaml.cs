@@ -19,6 +19,9 @@ public partial class GeneralSettingsTab : UserControl
     // Flag to prevent triggering events during initialization
     private bool _isInitializing = true;
 
+    // Set while a shell toggle is put back after a failed change, so its handler does not run again
+    private bool _isRevertingToggle;
+
     /// <summary>
     /// Default constructor - used by XAML parser.
     /// </summary>
@@ -99,6 +102,9 @@ public partial class GeneralSettingsTab : UserControl
     /// </summary>
     private void HandleShellToggleChanged(System.Windows.Controls.Primitives.ToggleButton toggle, string shellName, string shellDisplayName, Func<RegistrationResult> registerFunc, Func<RegistrationResult> unregisterFunc)
     {
+        if (_isRevertingToggle)
+            return;
+
         // A null IsChecked counts as unchecked and takes the unregister path.
         if (toggle.IsChecked == true)
         {
@@ -114,12 +120,12 @@ public partial class GeneralSettingsTab : UserControl
             {
                 SetStatus("Access denied. Try running as administrator.", isError: true);
                 // Unchecked again so the box matches the failed registration.
-                toggle.IsChecked = false;
+                RevertShellToggle(toggle, false);
             }
             else
             {
                 SetStatus($"Failed to enable {shellDisplayName} replacement.", isError: true);
-                toggle.IsChecked = false;
+                RevertShellToggle(toggle, false);
             }
         }
         else
@@ -134,9 +140,16 @@ public partial class GeneralSettingsTab : UserControl
             {
                 SetStatus($"Failed to disable {shellDisplayName} replacement.", isError: true);
                 // Checked again because the registration is still in place.
-                toggle.IsChecked = true; // Revert
+                RevertShellToggle(toggle, true);
             }
         }
+    }
+
+    private void RevertShellToggle(System.Windows.Controls.Primitives.ToggleButton toggle, bool isChecked)
+    {
+        _isRevertingToggle = true;
+        toggle.IsChecked = isChecked;
+        _isRevertingToggle = false;
     }
 
     /// <summary>
