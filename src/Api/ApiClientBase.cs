@@ -233,7 +233,7 @@ public abstract class ApiClientBase : IDisposable
 
         // An HTTP error status does not throw here. Its body is deserialized and must still pass
         // the nonce and signature checks.
-        var response = await SharedHttpClient.PostAsync(BaseUrl + endpoint, content, cancellationToken);
+        using var response = await SharedHttpClient.PostAsync(BaseUrl + endpoint, content, cancellationToken);
         _lastResponseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (string.IsNullOrEmpty(_lastResponseBody))
@@ -250,11 +250,11 @@ public abstract class ApiClientBase : IDisposable
 
         // The token is set per request, not on DefaultRequestHeaders, because the shared client
         // serves every instance and token.
-        var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + endpoint);
+        using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + endpoint);
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
         request.Content = content;
 
-        var response = await SharedHttpClient.SendAsync(request, cancellationToken);
+        using var response = await SharedHttpClient.SendAsync(request, cancellationToken);
         _lastResponseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (string.IsNullOrEmpty(_lastResponseBody))
@@ -288,7 +288,7 @@ public abstract class ApiClientBase : IDisposable
     {
         // Serialize the original object to JSON
         var json = JsonSerializer.Serialize(data);
-        var doc = JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
 
         // Create a dictionary from the JSON
         var dict = new Dictionary<string, object?>();

@@ -211,10 +211,14 @@ namespace CyvaNor.Community
 
         private void RenderCategories()
         {
+            // The current choice is selected again without running the selection handler, so a
+            // re-render neither reloads nor resets the filter.
+            var selectedCategory = (CategoryComboBox.SelectedItem as ComboBoxItem)?.Tag as string;
+            CategoryComboBox.SelectionChanged -= CategoryComboBox_SelectionChanged;
             CategoryComboBox.Items.Clear();
 
             // Add "All Categories" option
-            var allItem = new ComboBoxItem { Content = "All Categories", IsSelected = true };
+            var allItem = new ComboBoxItem { Content = "All Categories", IsSelected = selectedCategory == null };
             // This entry has no Tag, which the selection handler turns into a null category,
             // meaning no filter.
             CategoryComboBox.Items.Add(allItem);
@@ -227,10 +231,12 @@ namespace CyvaNor.Community
                 var item = new ComboBoxItem
                 {
                     Content = $"{category.Name} ({category.Count})",
-                    Tag = category.Name
+                    Tag = category.Name,
+                    IsSelected = category.Name == selectedCategory
                 };
                 CategoryComboBox.Items.Add(item);
             }
+            CategoryComboBox.SelectionChanged += CategoryComboBox_SelectionChanged;
         }
 
         private void UpdateStatus()

@@ -313,6 +313,11 @@ namespace CyvaNor.Updates
                 // Delete old installer files (retry on failure)
                 await CleanupOldDownloadsAsync(tempDir);
 
+                // The shared client has no timeout of its own, so DownloadTimeout bounds the download
+                using var downloadCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                downloadCts.CancelAfter(DownloadTimeout);
+                cancellationToken = downloadCts.Token;
+
                 // Use shared HttpClient to prevent connection pool exhaustion
                 using var response = await SharedHttpClient.GetAsync(updateInfo.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
