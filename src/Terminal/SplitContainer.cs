@@ -288,6 +288,7 @@ public class SplitContainer : INotifyPropertyChanged, IDisposable
         // This fires even when InsertPaneRelativeTo already raised LayoutChanged through the Root
         // setter.
         LayoutChanged?.Invoke();
+        OnPropertyChanged(nameof(Title));
 
         return newPane;
     }
@@ -387,6 +388,7 @@ public class SplitContainer : INotifyPropertyChanged, IDisposable
         }
 
         LayoutChanged?.Invoke();
+        OnPropertyChanged(nameof(Title));
         return tab;
     }
 
@@ -607,6 +609,8 @@ public class SplitContainer : INotifyPropertyChanged, IDisposable
 
     ~SplitContainer()
     {
+        // No property handler runs on the finalizer thread.
+        PropertyChanged = null;
         Dispose();
     }
 }

@@ -190,8 +190,9 @@ public class TabManager : IDisposable
             {
                 // tabBarIndex was read before removal, so the neighbour to the right now sits at
                 // that index; Math.Min falls back to the new last item when the closed tab was
-                // last. With [a,b,c], closing b activates c; closing c gives min(2,1)=1, so b.
-                var nextIndex = Math.Min(tabBarIndex, TabBarOrder.Count - 1);
+                // last. With [a,b,c], closing b activates c; closing c gives min(2,1)=1, so b. A
+                // tab that had no place in the bar (-1) gives the first item.
+                var nextIndex = Math.Min(Math.Max(tabBarIndex, 0), TabBarOrder.Count - 1);
                 var nextId = TabBarOrder[nextIndex];
                 DebugLog.LogState("TabManager", $"Next item candidate: index={nextIndex}, id={nextId}");
                 var nextTab = Tabs.FirstOrDefault(t => t.Id == nextId);
@@ -526,6 +527,12 @@ public class TabManager : IDisposable
         {
             DebugLog.LogState("TabManager", "Split has 1 pane left, dissolving");
             DissolveSplit(split);
+            if (!wasInTabBarOrder)
+            {
+                TabBarOrder.Add(tab.Id);
+                DebugLog.LogEvent("TabManager", nameof(TabBarOrderChanged), $"Added extracted tab {tab.Id}");
+                ThreadSafetyHelpers.SafeInvoke(TabBarOrderChanged, nameof(TabBarOrderChanged));
+            }
         }
         else if (split.PaneCount == 0)
         {

@@ -28,6 +28,10 @@ public class TerminalBuffer
     private int _savedCursorRow;
     private int _savedCursorCol;
     private CharAttributes _savedAttrs;
+    /// <summary>
+    /// The end of the last output when it stopped inside an escape sequence.
+    /// </summary>
+    private string _incompleteSequence = "";
 
     /// <summary>
     /// Number of columns in the terminal.
@@ -173,6 +177,14 @@ public class TerminalBuffer
                     _lines[i].Resize(columns);
                 }
             }
+            // The alternate screen has no scrollback, so all of its lines are re-widened.
+            if (columnsChanged && _altLines != null)
+            {
+                foreach (var line in _altLines)
+                {
+                    line.Resize(columns);
+                }
+            }
 
             // Growing the row count appends blank lines so that every viewport row has a backing
             // line.
@@ -246,6 +258,9 @@ public class TerminalBuffer
     {
         lock (_lock)
         {
+            // A sequence that the previous output ended in the middle of is joined to this one.
+            text = _incompleteSequence + text;
+            _incompleteSequence = "";
             int i = 0;
 
             while (i < text.Length)
@@ -253,10 +268,15 @@ public class TerminalBuffer
                 if (text[i] == '\x1b')
                 {
                     int nextPos = ProcessEscapeSequence(text, i);
-                    // When a sequence is not recognised or is incomplete, the position does not
-                    // advance and the ESC falls through to the switch, where it is dropped as a
-                    // control character. The characters after it print as text. Nothing is kept
-                    // for the next call, so a sequence split across two calls is not joined.
+                    // An incomplete sequence is kept for the next call. When a sequence is not
+                    // recognised, the position does not advance and the ESC falls through to the
+                    // switch, where it is dropped as a control character. The characters after it
+                    // print as text.
+                    if (nextPos < 0)
+                    {
+                        _incompleteSequence = text.Substring(i);
+                        break;
+                    }
                     if (nextPos > i)
                     {
                         i = nextPos;
@@ -336,8 +356,13 @@ public class TerminalBuffer
         // Always advance row first
         _cursorRow++;
 
-        // Clamp to bottom boundary and scroll if needed
-        if (_cursorRow > _scrollBottom)
+        // A cursor below the region stops at the last row and scrolls nothing. From the region's
+        // bottom row it is clamped there and the region scrolls.
+        if (_cursorRow - 1 > _scrollBottom)
+        {
+            _cursorRow = Math.Min(_cursorRow, Rows - 1);
+        }
+        else if (_cursorRow > _scrollBottom)
         {
             _cursorRow = _scrollBottom;
             ScrollUp();
@@ -477,7 +502,8 @@ public class TerminalBuffer
     {
         List<TerminalLine> lines = GetActiveLines();
         
-        int index = GetLineIndex(row);
+        // The index is not clamped as GetLineIndex's is, so a row past the last line gets one.
+        int index = _useAltBuffer ? row : _scrollbackStart + row;
         while (lines.Count <= index)
         {
             lines.Add(new TerminalLine(Columns));
@@ -489,8 +515,9 @@ public class TerminalBuffer
     /// </summary>
     private int ProcessEscapeSequence(string text, int start)
     {
+        // -1 means the text ends inside the sequence.
         if (start + 1 >= text.Length)
-            return start;
+            return -1;
 
         char second = text[start + 1];
 
@@ -573,20 +600,26 @@ public class TerminalBuffer
 
         // Collect numeric parameters
         StringBuilder paramBuf = new StringBuilder();
-        // Only digits and ';' are gathered. Any other character, including an intermediate byte,
-        // is taken as the command.
+        // Only digits and ';' are gathered as parameters.
         while (i < text.Length && (char.IsDigit(text[i]) || text[i] == ';'))
         {
             paramBuf.Append(text[i]);
             i++;
         }
 
-        // An unfinished sequence returns the position of the ESC itself, which the caller treats
-        // as not handled.
+        // Intermediate bytes (space to '/'), as in the cursor-style request ESC [ 2 SP q, are
+        // passed over; a sequence that has them is consumed up to its final byte and not acted on.
+        int intermediateStart = i;
+        while (i < text.Length && text[i] >= ' ' && text[i] <= '/')
+            i++;
+
+        // An unfinished sequence returns -1, and the caller keeps it for the next output.
         if (i >= text.Length)
-            return start - 2; // Incomplete sequence, back up
+            return -1;
 
         char cmd = text[i];
+        if (i > intermediateStart)
+            return i + 1;
         int[] parameters = ParseParameters(paramBuf.ToString());
 
         if (isPrivate)

@@ -254,6 +254,7 @@ namespace CyvaNor.Terminal
             _redrawTimer.Stop();
             _cursorBlinkTimer.Stop();
             _resizeDebounceTimer.Stop();
+            _timersStarted = false;
             DetachTab();
         }
 
@@ -334,7 +335,7 @@ namespace CyvaNor.Terminal
                 HistoryPopupControl.Hide();
             }
 
-            // The timers start on the first attach only.
+            // The timers start on the first attach, and again on the first attach after Cleanup.
             if (!_timersStarted)
             {
                 _redrawTimer.Start();

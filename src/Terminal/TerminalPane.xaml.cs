@@ -67,6 +67,10 @@ public partial class TerminalPane : UserControl
                 // pane.
                 _pane.Tab.TitleChanged -= OnTabTitleChanged;
             }
+            if (_pane != null)
+            {
+                _pane.PropertyChanged -= OnPanePropertyChanged;
+            }
 
             _pane = value;
             // TitleText's XAML binding to Tab.Title reads from this DataContext.
@@ -84,16 +88,18 @@ public partial class TerminalPane : UserControl
                 value.Tab.TitleChanged += OnTabTitleChanged;
 
                 // Subscribe to pane active state changes
-                value.PropertyChanged += (s, e) =>
-                {
-                    if (e.PropertyName == nameof(PaneNode.IsActive))
-                    {
-                        // Dispatcher.Invoke runs UpdateActiveState synchronously on the UI thread,
-                        // whatever thread raises the change.
-                        Dispatcher.Invoke(UpdateActiveState);
-                    }
-                };
+                value.PropertyChanged += OnPanePropertyChanged;
             }
+        }
+    }
+
+    private void OnPanePropertyChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PaneNode.IsActive))
+        {
+            // Dispatcher.Invoke runs UpdateActiveState synchronously on the UI thread,
+            // whatever thread raises the change.
+            Dispatcher.Invoke(UpdateActiveState);
         }
     }
 

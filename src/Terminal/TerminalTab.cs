@@ -96,6 +96,11 @@ public class TerminalTab : IDisposable
     /// </summary>
     private int _columns = 120;
     private int _rows = 30;
+    /// <summary>
+    /// The size the console was last started or resized with; Resize measures a change from it.
+    /// </summary>
+    private int _consoleColumns = 120;
+    private int _consoleRows = 30;
 
     public TerminalTab()
     {
@@ -138,6 +143,8 @@ public class TerminalTab : IDisposable
             // requested size.
             _columns = columns;
             _rows = rows;
+            _consoleColumns = columns;
+            _consoleRows = rows;
             Buffer.Resize(columns, rows);
 
             _console = new PseudoConsole();
@@ -195,8 +202,8 @@ public class TerminalTab : IDisposable
                 }
                 if (_inEscapeSequence)
                 {
-                    // End of escape sequence: letter
-                    if ((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'))
+                    // End of escape sequence: letter, or the tilde of keys such as Delete and Home
+                    if ((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || ch == '~')
                     {
                         _inEscapeSequence = false;
                     }
@@ -317,7 +324,10 @@ public class TerminalTab : IDisposable
     /// <param name="delayMs">Delay between characters in milliseconds (default 2ms)</param>
     public async Task WriteSimulatedAsync(string text, bool autoSubmit = false, int delayMs = 2)
     {
-        if (string.IsNullOrEmpty(text) || _console == null)
+        // Kept in a local, so closing the tab during a delay below leaves writes to the closed
+        // console, which drops them.
+        var console = _console;
+        if (string.IsNullOrEmpty(text) || console == null)
             return;
 
         // Normalize CRLF to LF - prevents double Enter on multi-line commands
@@ -332,12 +342,12 @@ public class TerminalTab : IDisposable
             if (ch == '\n')
             {
                 // Send Enter as LF (0x0A) for PowerShell PSReadLine
-                _console.Write("\n");
+                console.Write("\n");
                 await Task.Delay(delayMs);
             }
             else
             {
-                _console.Write(ch.ToString());
+                console.Write(ch.ToString());
                 await Task.Delay(delayMs);
             }
         }
@@ -346,7 +356,7 @@ public class TerminalTab : IDisposable
         if (autoSubmit)
         {
             await Task.Delay(50); // Small pause before Enter
-            _console.Write("\r");  // CR only, not LF
+            console.Write("\r");  // CR only, not LF
         }
     }
 
@@ -383,12 +393,14 @@ public class TerminalTab : IDisposable
 
             // Significant resize (double-click full screen / restore): notify ConPTY.
             // Minor resize (column drag): skip — ConPTY clears on resize during drag.
-            bool isSignificantResize = Math.Abs(columns - oldColumns) >= 2 || Math.Abs(rows - oldRows) >= 2;
+            bool isSignificantResize = Math.Abs(columns - _consoleColumns) >= 2 || Math.Abs(rows - _consoleRows) >= 2;
             if (isSignificantResize)
             {
                 // With no console yet, only the buffer changes. Start later passes the stored
                 // size.
                 _console?.Resize(columns, rows);
+                _consoleColumns = columns;
+                _consoleRows = rows;
                 DebugLog.LogState(LogClass, "Console notified of significant resize");
             }
             else

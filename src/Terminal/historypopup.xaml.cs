@@ -251,6 +251,10 @@ namespace CyvaNor.Terminal
         /// </summary>
         private void HistoryList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            // Only a click on an entry chooses it; the scrollbar and empty space do not.
+            if (ItemsControl.ContainerFromElement(HistoryList, (System.Windows.DependencyObject)e.OriginalSource) is not ListBoxItem)
+                return;
+
             // Get the clicked item
             var item = HistoryList.SelectedItem as SharedHistoryEntry;
             if (item != null)
