@@ -234,12 +234,12 @@ public partial class AccountDialog : Window
             var apiClient = new AuthApiClient();
             apiClient.SetAccessToken(await AuthManager.Instance.GetAccessTokenAsync());
 
-            var (success, error) = await apiClient.ResendVerificationAsync();
+            var (response, error) = await apiClient.ResendVerificationAsync();
             // The API's error text, or a refusal's own, is shown as-is. The early return still runs
             // finally, which clears the overlay.
-            if (error != null || success?.Success != true)
+            if (error != null || response?.Success != true)
             {
-                MessageBox.Show(error ?? success?.Error ?? "Failed to send verification email.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(error ?? response?.Error ?? "Failed to send verification email.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
