@@ -49,7 +49,7 @@ namespace CyvaNor.Updates
         {
             DebugLog.LogMethodEntry(LOG_CLASS, "Constructor", "");
 
-            _settingsPath = Path.Combine(AppPaths.AppDataPath, "update_settings.json");
+            _settingsPath = AppPaths.UpdateSettingsPath;
             _settings = LoadSettings();
             DebugLog.LogMethodExit(LOG_CLASS, "Constructor", "");
         }
