@@ -412,11 +412,11 @@ public partial class CustomCommandsTab : UserControl
 		// Every enabled command is a candidate. Disabled commands are never registered here, and
 		// commands that are already registered are skipped and not counted as either success or
 		// failure.
-		var unregistered = _commandManager.Commands.Where(c => c.IsEnabled).ToList();
+		var enabledCommands = _commandManager.Commands.Where(c => c.IsEnabled).ToList();
 		var registeredCount = 0;
 		var failedCount = 0;
 
-		foreach (var command in unregistered)
+		foreach (var command in enabledCommands)
 		{
 			if (!_registrar.IsRegistered(command.Name))
 			{
@@ -455,7 +455,7 @@ public partial class CustomCommandsTab : UserControl
 		if (_commandManager == null || _registrar == null)
 			return;
 
-		var registeredCount = 0;
+		var unregisteredCount = 0;
 		// Disabled commands are included here. A failed unregister is neither counted nor reported
 		// in the status text.
 		foreach (var command in _commandManager.Commands)
@@ -466,7 +466,7 @@ public partial class CustomCommandsTab : UserControl
 				if (result == RegistrationResult.Success)
 				{
 					command.IsRegistered = false;
-					registeredCount++;
+					unregisteredCount++;
 				}
 			}
 		}
@@ -474,12 +474,12 @@ public partial class CustomCommandsTab : UserControl
 		_commandManager.Save();
 		RefreshCommandsList();
 
-		if (registeredCount > 0)
-			SetStatus($"Unregistered {registeredCount} commands.", false);
+		if (unregisteredCount > 0)
+			SetStatus($"Unregistered {unregisteredCount} commands.", false);
 		else
 			SetStatus("No commands were registered.", false);
 
-		DebugLog.LogEvent("CustomCommandsTab", "UnregisterAll", $"unregistered={registeredCount}");
+		DebugLog.LogEvent("CustomCommandsTab", "UnregisterAll", $"unregistered={unregisteredCount}");
 		DebugLog.LogMethodExit("CustomCommandsTab", "UnregisterAll_Click");
 	}
 
