@@ -44,11 +44,11 @@ namespace CyvaNor.Layouts
 
                 foreach (var pane in panes)
                 {
-                    var paneState = BuildPaneExecutionPlan(pane, baseDirectory, snippetManager, commandManager, plan.Warnings);
-                    plan.Panes.Add(paneState);
+                    var panePlan = BuildPaneExecutionPlan(pane, baseDirectory, snippetManager, commandManager, plan.Warnings);
+                    plan.Panes.Add(panePlan);
                     // TotalCommands counts unresolved snippet and explorer references too. Entries
                     // that set no command field are dropped before this point and are not counted.
-                    plan.TotalCommands += paneState.Commands.Count;
+                    plan.TotalCommands += panePlan.Commands.Count;
                 }
 
                 DebugLog.LogMethodExit(ClassName, nameof(BuildExecutionPlan),
@@ -81,7 +81,7 @@ namespace CyvaNor.Layouts
             // Only a null label or shell is replaced here, so an empty string stays empty. The
             // plan shows "default" for a missing shell, while tab creation falls back to the
             // caller's defaultShell, which this plan never sees.
-            var paneState = new PaneExecutionPlan
+            var panePlan = new PaneExecutionPlan
             {
                 Id = pane.Id,
                 Label = pane.Label ?? "Terminal",
@@ -93,24 +93,24 @@ namespace CyvaNor.Layouts
             if (pane.Startup == null || pane.Startup.Count == 0)
             {
                 DebugLog.LogState(ClassName, $"Pane {pane.Id} has no startup commands");
-                return paneState;
+                return panePlan;
             }
 
             DebugLog.LogState(ClassName, $"Processing {pane.Startup.Count} startup commands for pane {pane.Id}");
             foreach (var cmd in pane.Startup)
             {
-                var resolved = ResolveCommand(cmd, snippetManager, commandManager, warnings, paneState.Label);
+                var resolved = ResolveCommand(cmd, snippetManager, commandManager, warnings, panePlan.Label);
                 // ResolveCommand returns null only when none of Command, Snippet or
                 // ExplorerCommand is set. Such entries are left out of the plan and only logged.
                 if (resolved != null)
                 {
-                    paneState.Commands.Add(resolved);
+                    panePlan.Commands.Add(resolved);
                 }
             }
 
             DebugLog.LogMethodExit(ClassName, nameof(BuildPaneExecutionPlan),
-                $"commandsResolved={paneState.Commands.Count}");
-            return paneState;
+                $"commandsResolved={panePlan.Commands.Count}");
+            return panePlan;
         }
 
         /// <summary>
