@@ -75,8 +75,7 @@ public partial class CustomCommandsTab : UserControl
 
 		foreach (var command in _commandManager.Commands)
 		{
-			var itemPanel = CreateCommandItem(command);
-			CommandsList.Children.Add(itemPanel);
+			CommandsList.Children.Add(CreateCommandItem(command));
 		}
 
 		DebugLog.LogState("CustomCommandsTab", $"Displayed {_commandManager.Commands.Count} commands");
@@ -190,7 +189,7 @@ public partial class CustomCommandsTab : UserControl
 		// FindResource throws if "ModernButton" cannot be found. Background is set locally, so it
 		// takes precedence over any background the style sets. bgColor must be a string
 		// ColorConverter can parse, such as "#3E3E42".
-		var btn = new Button
+		return new Button
 		{
 			Content = text,
 			Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(bgColor)),
@@ -201,7 +200,6 @@ public partial class CustomCommandsTab : UserControl
 			Cursor = System.Windows.Input.Cursors.Hand,
 			Style = (Style)FindResource("ModernButton")
 		};
-		return btn;
 	}
 
 	private static string TruncateText(string text, int maxLength)

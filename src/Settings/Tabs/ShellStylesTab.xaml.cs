@@ -93,8 +93,7 @@ public partial class ShellStylesTab : UserControl
         // display name that orders before "0" would appear above it.
         foreach (var style in sortedStyles)
         {
-            var itemView = CreateShellStyleListItem(style);
-            ShellStylesList.Children.Add(itemView);
+            ShellStylesList.Children.Add(CreateShellStyleListItem(style));
         }
         
         DebugLog.LogState("ShellStylesTab", $"Loaded {allStyles.Count} shell styles");
