@@ -301,7 +301,7 @@ public class SingleInstanceManager : IDisposable
         }
         else
         {
-            DebugLog.LogState("SingleInstanceManager", $"Skipping mutex release (not first instance or mutex is null)");
+            DebugLog.LogState("SingleInstanceManager", "Skipping mutex release (not first instance or mutex is null)");
         }
 
         DebugLog.LogState("SingleInstanceManager", "Disposing mutex...");

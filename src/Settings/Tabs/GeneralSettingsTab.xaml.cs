@@ -114,7 +114,7 @@ public partial class GeneralSettingsTab : UserControl
                 // shellName is the word the user types in the Explorer address bar, and
                 // shellDisplayName is only used in messages.
                 SetStatus($"{shellDisplayName} replacement enabled. Type '{shellName}' in Explorer to open CyvaNor.");
-                DebugLog.LogEvent("GeneralSettingsTab", $"ShellReplacementEnabled", shellName);
+                DebugLog.LogEvent("GeneralSettingsTab", "ShellReplacementEnabled", shellName);
             }
             else if (result == RegistrationResult.AccessDenied)
             {
@@ -134,7 +134,7 @@ public partial class GeneralSettingsTab : UserControl
             if (result == RegistrationResult.Success)
             {
                 SetStatus($"{shellDisplayName} replacement disabled. Normal {shellDisplayName} behavior restored.");
-                DebugLog.LogEvent("GeneralSettingsTab", $"ShellReplacementDisabled", shellName);
+                DebugLog.LogEvent("GeneralSettingsTab", "ShellReplacementDisabled", shellName);
             }
             else
             {
