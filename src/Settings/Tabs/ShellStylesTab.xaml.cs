@@ -12,12 +12,12 @@ namespace CyvaNor.Settings.Tabs;
 /// </summary>
 public partial class ShellStylesTab : UserControl
 {
+    private ShellStyleManager? _shellStyleManager;
+    private ShellStyle? _selectedShellStyle;
     /// <summary>
     /// Set while controls are filled from a style, so their change handlers do not write values
     /// back to the manager.
     /// </summary>
-    private ShellStyleManager? _shellStyleManager;
-    private ShellStyle? _selectedShellStyle;
     private bool _isUpdatingStyleControls;
     
     // Common monospace fonts
