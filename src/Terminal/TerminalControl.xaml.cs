@@ -116,7 +116,7 @@ namespace CyvaNor.Terminal
                         // less than 8 ms elapsed, _needsRedraw stays set and the draw happens on a
                         // later tick. Dragging a selection bypasses this so the highlight follows
                         // the mouse.
-                        if (!_isSelecting && _pendingUpdateCount > 5 && timeSinceLastRedraw < 8)
+                        if (!_isSelecting && _pendingUpdateCount > 5 && timeSinceLastRedraw < ThrottleThresholdMs)
                         {
                             return;
                         }
