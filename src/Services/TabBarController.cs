@@ -214,8 +214,8 @@ namespace CyvaNor.Services
             // Apply shell-specific style (only if ShellStyleManager is available)
             if (_host.ShellStyleManager != null)
             {
-                var shellMetadata = _host.ShellStyleManager.GetStyleForShell(tab.Shell);
-                _host.TerminalView.ApplyShellStyle(shellMetadata);
+                var shellStyle = _host.ShellStyleManager.GetStyleForShell(tab.Shell);
+                _host.TerminalView.ApplyShellStyle(shellStyle);
             }
 
             _host.RefreshHistorySidebar();
@@ -564,8 +564,8 @@ namespace CyvaNor.Services
         public TerminalTab CreateDefaultTab()
         {
             // New tabs start in the user profile folder.
-            var currentDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var tab = _tabManager.CreateTab(currentDir, null, true, _host.Settings.DefaultShell);
+            var userProfileDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var tab = _tabManager.CreateTab(userProfileDir, null, true, _host.Settings.DefaultShell);
             ActivateTab(tab);
             return tab;
         }
@@ -633,15 +633,15 @@ namespace CyvaNor.Services
         public (bool inBounds, int targetIndex) GetInsertIndexAtScreenPoint(Point screenPoint)
         {
             // Converts the screen point into tab bar coordinates. The edges count as inside.
-            var tabBarBounds = _host.TabBar.PointFromScreen(screenPoint);
+            var tabBarPoint = _host.TabBar.PointFromScreen(screenPoint);
 
-            if (tabBarBounds.X < 0 || tabBarBounds.X > _host.TabBar.ActualWidth ||
-                tabBarBounds.Y < 0 || tabBarBounds.Y > _host.TabBar.ActualHeight)
+            if (tabBarPoint.X < 0 || tabBarPoint.X > _host.TabBar.ActualWidth ||
+                tabBarPoint.Y < 0 || tabBarPoint.Y > _host.TabBar.ActualHeight)
             {
                 return (false, -1);
             }
 
-            int targetIndex = CalculateInsertIndex(tabBarBounds.X);
+            int targetIndex = CalculateInsertIndex(tabBarPoint.X);
             return (true, targetIndex);
         }
 

@@ -261,10 +261,10 @@ public class TabManager : IDisposable
         
         if (newTabs.Count > 2)
         {
-            var rightPane = newSplit.AllPanes.First().Id;
+            var firstPaneId = newSplit.AllPanes.First().Id;
             for (int i = 2; i < newTabs.Count; i++)
             {
-                newSplit.AddPane(newTabs[i], rightPane, DropZone.Right);
+                newSplit.AddPane(newTabs[i], firstPaneId, DropZone.Right);
                 DebugLog.LogState("TabManager", $"Added tab {newTabs[i].Id} to split {newSplit.Id}");
             }
         }

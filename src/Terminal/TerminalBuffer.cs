@@ -1190,18 +1190,18 @@ public class TerminalBuffer
         else if (index < 232)
         {
             // 6x6x6 color cube
-            int b = index - 16;
+            int cubeIndex = index - 16;
             // The cube index splits into base-6 digits: red, green and blue from the highest down.
-            // Level 0 is 0, and levels 1 to 5 map to 95, 135, 175, 215 and 255. Index 196 gives b
-            // 180, so red 5, green 0 and blue 0, which is 255,0,0.
-            int i = b % 6;
-            int s = (b / 6) % 6;
-            int u = b / 36;
+            // Level 0 is 0, and levels 1 to 5 map to 95, 135, 175, 215 and 255. Index 196 gives cube
+            // index 180, so red 5, green 0 and blue 0, which is 255,0,0.
+            int blue = cubeIndex % 6;
+            int green = (cubeIndex / 6) % 6;
+            int red = cubeIndex / 36;
             
             return System.Windows.Media.Color.FromRgb(
-                (byte)(u == 0 ? 0 : 55 + u * 40),
-                (byte)(s == 0 ? 0 : 55 + s * 40),
-                (byte)(i == 0 ? 0 : 55 + i * 40)
+                (byte)(red == 0 ? 0 : 55 + red * 40),
+                (byte)(green == 0 ? 0 : 55 + green * 40),
+                (byte)(blue == 0 ? 0 : 55 + blue * 40)
             );
         }
         else

@@ -88,7 +88,7 @@ public class TerminalCanvasRenderer : FrameworkElement
     
     // Cache for detected links per line (invalidated when line content changes)
     private readonly Dictionary<int, List<LinkInfo>> _linkCache = new();
-    private readonly Dictionary<int, string> _lineHashCache = new();
+    private readonly Dictionary<int, string> _lineTextCache = new();
     
     // Search highlights
     private List<SearchMatch> _searchMatches = new();
@@ -960,7 +960,7 @@ public class TerminalCanvasRenderer : FrameworkElement
             return new List<LinkInfo>();
         
         // Check cache
-        if (_lineHashCache.TryGetValue(row, out var cachedHash) && cachedHash == lineText)
+        if (_lineTextCache.TryGetValue(row, out var cachedText) && cachedText == lineText)
         {
             // Entries are keyed by row and validated by comparing the whole line text, so an
             // edited row is scanned again. Entries stay until ClearLinkCache.
@@ -970,7 +970,7 @@ public class TerminalCanvasRenderer : FrameworkElement
         // Detect links and cache
         var detectedLinks = DetectLinks(lineText);
         _linkCache[row] = detectedLinks;
-        _lineHashCache[row] = lineText;
+        _lineTextCache[row] = lineText;
         
         return detectedLinks;
     }
@@ -1151,7 +1151,7 @@ public class TerminalCanvasRenderer : FrameworkElement
     public void ClearLinkCache()
     {
         _linkCache.Clear();
-        _lineHashCache.Clear();
+        _lineTextCache.Clear();
     }
 
     /// <summary>
