@@ -132,8 +132,7 @@ namespace CyvaNor.Services
             // Add or reorder items
             for (int i = 0; i < currentItems.Count; i++)
             {
-                var item = currentItems[i];
-                var viewModelInstance = item.ViewModel;
+                var viewModelInstance = currentItems[i].ViewModel;
                 var currentIndex = _tabBarViewModels.IndexOf(viewModelInstance);
 
                 if (currentIndex < 0)
@@ -641,8 +640,7 @@ namespace CyvaNor.Services
                 return (false, -1);
             }
 
-            int targetIndex = CalculateInsertIndex(tabBarPoint.X);
-            return (true, targetIndex);
+            return (true, CalculateInsertIndex(tabBarPoint.X));
         }
 
         /// <summary>
